@@ -28,7 +28,7 @@ namespace TestTool
         private ChannelInterface communicator;
         private Process process = new Process();
         string startupPath = Environment.CurrentDirectory;
-        string SimulatorPath = @"\SIMULATOR.EXE";
+        string SimulatorPath = "/SIMULATOR.EXE";
 
 
         public RpcFixture()

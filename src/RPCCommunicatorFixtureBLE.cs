@@ -29,8 +29,8 @@ namespace TestTool
         private Process process = new Process();
         private Process processBLEGW = new Process();
         string startupPath = Environment.CurrentDirectory;
-        string SimulatorPath = @"\SIMULATOR.EXE";
-        string BLEGWPath = @"\BLEGateway.exe";
+        string SimulatorPath = "/SIMULATOR.EXE";
+        string BLEGWPath = "/BLEGateway.exe";
 
 
         public RpcBLEFixture()
