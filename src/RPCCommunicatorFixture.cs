@@ -46,6 +46,7 @@ namespace TestTool
                     if (runningInstnačes.Length > 0) {
                         foreach(var p in runningInstnačes) {
                             p.Kill();
+                            p.Dispose();
                         }
                     }
 
@@ -78,21 +79,28 @@ namespace TestTool
             }
             catch
             {
-                // Construction errors are swallowed after cleanup, so tests see session 0 rather
-                // than a failed fixture.
+                // Construction errors are passed on after cleanup, so the collection fails with
+                // the error that stopped it rather than running with session 0.
                 this.Dispose();
+                throw;
             }
         }
 
         public void Dispose()
         {
             cancellationTokenSource.Dispose();
-            RPCManager.RemoveRPCCommunicator(communicator);
-            communicator.Close();
-            communicator.RemoveDefaultCANOpenMng();
+            // After a failed construction the manager, the channel or the process may not exist.
+            RPCManager?.RemoveRPCCommunicator(communicator);
+            communicator?.Close();
+            communicator?.RemoveDefaultCANOpenMng();
             // The process is only killed when this fixture started it.
             if (runSim) {
-                process.Kill();
+                try {
+                    process.Kill();
+                }
+                catch (InvalidOperationException) {
+                    // It never started.
+                }
             }
             
         }
@@ -103,7 +111,7 @@ namespace TestTool
             // The caller's stream is disposed together with this buffer.
             using (BufferedStream bs = new BufferedStream(stream, 1024 * 32))
             {
-                System.Security.Cryptography.SHA256Managed sha = new System.Security.Cryptography.SHA256Managed();
+                using System.Security.Cryptography.SHA256Managed sha = new System.Security.Cryptography.SHA256Managed();
                 byte[] checksum = sha.ComputeHash(bs);
                 return checksum;
             }
@@ -112,7 +120,7 @@ namespace TestTool
 
         public DateTime RemoveDSTFromDateTime(DateTime dateTime, TimeZoneInfo timeZoneInfo)
         {
-            if (!dateTime.IsDaylightSavingTime())
+            if (!timeZoneInfo.IsDaylightSavingTime(dateTime))
             {
                 return dateTime;
             }

@@ -76,9 +76,10 @@ namespace TestTool
             }
             catch
             {
-                // On any failure the fixture tears itself down, yet construction still succeeds,
-                // so tests then run with session left at 0.
+                // On any failure the fixture tears itself down and passes the error on, so the
+                // collection fails with it rather than running with session left at 0.
                 this.Dispose();
+                throw;
             }
         }
 
@@ -86,11 +87,21 @@ namespace TestTool
         {
             cancellationTokenSource.Dispose();
             // The manager is detached before the channel is closed and the processes are killed.
-            RPCManager.RemoveRPCCommunicator(communicator);
-            communicator.Close();
-            communicator.RemoveDefaultCANOpenMng();
-            process.Kill();
-            processBLEGW.Kill();
+            // After a failed construction the manager, the channel or a process may not exist.
+            RPCManager?.RemoveRPCCommunicator(communicator);
+            communicator?.Close();
+            communicator?.RemoveDefaultCANOpenMng();
+            foreach (Process started in new[] { process, processBLEGW })
+            {
+                try
+                {
+                    started.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                    // It never started.
+                }
+            }
 
         }
 
@@ -100,7 +111,7 @@ namespace TestTool
             // Disposing the buffered wrapper also disposes the caller's stream.
             using (BufferedStream bs = new BufferedStream(stream, 1024 * 32))
             {
-                System.Security.Cryptography.SHA256Managed sha = new System.Security.Cryptography.SHA256Managed();
+                using System.Security.Cryptography.SHA256Managed sha = new System.Security.Cryptography.SHA256Managed();
                 byte[] checksum = sha.ComputeHash(bs);
                 return checksum;
             }
@@ -109,9 +120,8 @@ namespace TestTool
 
         public DateTime RemoveDSTFromDateTime(DateTime dateTime, TimeZoneInfo timeZoneInfo)
         {
-            // Times outside daylight saving come back unchanged; IsDaylightSavingTime checks
-            // against the local zone, not timeZoneInfo.
-            if (!dateTime.IsDaylightSavingTime())
+            // Times outside daylight saving in timeZoneInfo come back unchanged.
+            if (!timeZoneInfo.IsDaylightSavingTime(dateTime))
             {
                 return dateTime;
             }

@@ -76,7 +76,9 @@ namespace Xunit.Extensions
             for (int run = 1; ; run++)
             {
                 HeldMessageBus heldMessageBus = new HeldMessageBus();
-                RunSummary summary = await base.RunAsync(diagnosticMessageSink, heldMessageBus, constructorArguments, aggregator, cancellationTokenSource);
+                // Each run gets a copy, because a run clears its aggregator; an error from before
+                // the test (a fixture that failed) stays in this one and ends the retries.
+                RunSummary summary = await base.RunAsync(diagnosticMessageSink, heldMessageBus, constructorArguments, new ExceptionAggregator(aggregator), cancellationTokenSource);
                 if (summary.Failed == 0 || run >= maxRetries || aggregator.HasExceptions)
                 {
                     heldMessageBus.ForwardTo(messageBus);

@@ -14,7 +14,7 @@ namespace TestTool
     /// device and see each other's changes, such as a new device ID.
     /// </summary>
     [Collection("RPC collection")]
-    public class RpcTestDeviceService
+    public class RpcTestDeviceService : IDisposable
     {
         private RpcFixture testRun;
         private readonly ITestOutputHelper _output;
@@ -30,8 +30,7 @@ namespace TestTool
         }
 
         /// <summary>
-        /// Marked as a Fact, so xUnit runs it as a test; it only pauses 500 ms and disposes
-        /// nothing, because the class does not implement IDisposable.
+        /// Pauses 500 ms after each test; marked as a Fact, it also runs as a test of its own.
         /// </summary>
         [Fact]
         public void Dispose() {
@@ -68,8 +67,8 @@ namespace TestTool
                     else {
                         _output.WriteLine("Too many retries");
                         // This always fails here, because the response time is either 0 or at or
-                        // above the timeout, which is the upper bound.
-                        Assert.InRange(ReadInterfaceVersionResponse.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+                        // above the timeout, past the upper bound.
+                        Assert.InRange(ReadInterfaceVersionResponse.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
                     }               
                 }
             } while ((retryCounter <= 3) && ((ReadInterfaceVersionResponse.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs()) || (ReadInterfaceVersionResponse.msec_elapsed == 0)));
@@ -143,7 +142,7 @@ namespace TestTool
                     }
                     else {
                         _output.WriteLine("Too many retries");
-                        Assert.InRange(ReadStatusInfoResponse.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+                        Assert.InRange(ReadStatusInfoResponse.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
                     }
                 }
             } while ((retryCounter <= 3) && ((ReadStatusInfoResponse.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs()) || (ReadStatusInfoResponse.msec_elapsed == 0)));
@@ -151,14 +150,13 @@ namespace TestTool
             #region ASSERT    
             Assert.NotNull(ReadStatusInfoResponse);
             Assert.Equal((int)ReadStatusInfoResponse.generalErrorId, -1);
-            // Every tag is expected to stay at 10 or below, so this fails on a device that has
-            // seen more than ten changes.
-            Assert.InRange(ReadStatusInfoResponse.configurationTag, 0u, 10u);
+            // Each tag counts the changes of its kind, so it has no upper bound.
+            Assert.InRange(ReadStatusInfoResponse.configurationTag, 0u, uint.MaxValue);
             Assert.InRange(ReadStatusInfoResponse.msec_elapsed, 1, 300);
-            Assert.InRange(ReadStatusInfoResponse.settingTag, 0u, 10u);
-            Assert.InRange(ReadStatusInfoResponse.runtimeTag, 0u, 10u);
-            Assert.InRange(ReadStatusInfoResponse.alarmHistoryTag, 0u, 10u);
-            Assert.InRange(ReadStatusInfoResponse.eventHistoryTag, 0u, 10u);
+            Assert.InRange(ReadStatusInfoResponse.settingTag, 0u, uint.MaxValue);
+            Assert.InRange(ReadStatusInfoResponse.runtimeTag, 0u, uint.MaxValue);
+            Assert.InRange(ReadStatusInfoResponse.alarmHistoryTag, 0u, uint.MaxValue);
+            Assert.InRange(ReadStatusInfoResponse.eventHistoryTag, 0u, uint.MaxValue);
             Assert.InRange((int)ReadStatusInfoResponse.overallAlarmStatus, 0, 1);
 
             _output.WriteLine("'Status info - configurationTag: " + ReadStatusInfoResponse.configurationTag +
@@ -199,7 +197,7 @@ namespace TestTool
                     }
                     else {
                         _output.WriteLine("Too many retries");
-                        Assert.InRange(ReadStatusInfoResponse.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+                        Assert.InRange(ReadStatusInfoResponse.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
                     }
                 }
             } while ((retryCounter <= 3) && ((ReadStatusInfoResponse.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs()) || (ReadStatusInfoResponse.msec_elapsed == 0)));
@@ -274,7 +272,7 @@ namespace TestTool
                     }
                     else {
                         _output.WriteLine("Too many retries");
-                        Assert.InRange(ReadStatusInfoResponse.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+                        Assert.InRange(ReadStatusInfoResponse.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
                     }
                 }
             } while ((retryCounter <= 3) && ((ReadStatusInfoResponse.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs()) || (ReadStatusInfoResponse.msec_elapsed == 0)));
@@ -448,7 +446,7 @@ namespace TestTool
                     }
                     else {
                         _output.WriteLine("Too many retries");
-                        Assert.InRange(SetDeviceIdRes.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+                        Assert.InRange(SetDeviceIdRes.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
                     }
                 }
             } while ((retryCounter <= 3) && ((SetDeviceIdRes.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs()) || (SetDeviceIdRes.msec_elapsed == 0)));
@@ -529,7 +527,7 @@ namespace TestTool
                     }
                     else {
                         _output.WriteLine("Too many retries");
-                        Assert.InRange(TimeSyncRes.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+                        Assert.InRange(TimeSyncRes.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
                     }
                 }
             } while ((retryCounter <= 3) && ((TimeSyncRes.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs()) || (TimeSyncRes.msec_elapsed == 0)));
@@ -564,9 +562,8 @@ namespace TestTool
                                                                                                                                 testRun.session, readRequestList, testRun.cancellationToken);
                 Task.WaitAll(readRPCResponseResult);
                 readResposelist = readRPCResponseResult.Result;
-                // Anything less than both items counts as a failed attempt. After the third
-                // failure, NotEmpty still lets a single-item list through, and the Equal assert
-                // below catches it.
+                // Anything less than both items counts as a failed attempt, and the third one
+                // fails the test.
                 if (readResposelist.Count < 2) {
                     // Failed : retry?
                     if (retryCounter < 3) {
@@ -575,7 +572,7 @@ namespace TestTool
                     }
                     else {
                         _output.WriteLine("Too many retries");
-                        Assert.NotEmpty(readResposelist);
+                        Assert.Equal(2, readResposelist.Count);
                     }
                 }
             } while ((retryCounter <= 3) && (readResposelist.Count < 2));

@@ -56,7 +56,7 @@ namespace TestTool
                     }
                     else {
                         _output.WriteLine("Too many retries");
-                        Assert.InRange(TestServiceResponseMethod.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+                        Assert.InRange(TestServiceResponseMethod.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
                     }
                 }
             } while ((retryCounter <= 3) && ((TestServiceResponseMethod.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs()) || (TestServiceResponseMethod.msec_elapsed == 0)));

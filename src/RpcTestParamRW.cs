@@ -170,12 +170,12 @@ namespace TestTool
 
 				}
 				double result;
-				// Non-numeric values skip the range check. A value that parses as a double but not
-				// as an Int32, such as 12.5, makes Int32.Parse throw.
+				// Non-numeric values skip the range check; a numeric one, such as 12.5, is checked
+				// as parsed.
 				bool success = Double.TryParse(dataResponse.value, out result);
 				if (success)
 				{
-					Xunit.Assert.InRange(Int32.Parse(dataResponse.value), minValue, maxValue);
+					Xunit.Assert.InRange(result, minValue, maxValue);
 				}
 			}
 			// The time allowed grows with the batch size, for example 500 + 10 * 30 = 800 ms for
@@ -270,7 +270,7 @@ namespace TestTool
 				bool success = Double.TryParse(dataResponse.value, out result);
 				if (success)
 				{
-					Xunit.Assert.InRange(Int32.Parse(dataResponse.value), minValue, maxValue);
+					Xunit.Assert.InRange(result, minValue, maxValue);
 				}
 			}
 			// Unlike ReadParam, the limit here is a flat 500 ms regardless of noReads.

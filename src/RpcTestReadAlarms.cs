@@ -95,7 +95,7 @@ namespace TestTool
 					{
 						//If the retries have ended
 						_output.WriteLine("Too many retries");
-						Xunit.Assert.InRange(readValuesResp.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+						Xunit.Assert.InRange(readValuesResp.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
 					}
 				}
 			} while ((noRetry <= 3) && ((readValuesResp.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs()) || (readValuesResp.msec_elapsed == 0)) );
@@ -115,12 +115,12 @@ namespace TestTool
 			DateTime timeStampOff = Convert.ToDateTime(readValuesResp.timeStampOff);
 			UInt32 timeStampOffSec = (UInt32)timeStampOff.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
 
-			// The current time uses local Now without conversion, so it is off from the UTC-based
-			// alarm times by the local UTC offset.
+			// The current time is local Now counted from 1970 as if it were UTC: the clock that
+			// TimeSync sets on the device, in which the alarm times are kept.
 			UInt32 curTimeEpoch = (UInt32)(System.DateTime.Now.Subtract(new System.DateTime(1970, 1, 1))).TotalSeconds;
 			
 			//Check the time is between current time
-			Xunit.Assert.InRange(timeStampOnSec, 0u, curTimeEpoch);
+			Xunit.Assert.InRange(timeStampOnSec, 0u, curTimeEpoch + 2);
 
 
 			DateTime timeStamp1970 = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(timeStampOnSec);

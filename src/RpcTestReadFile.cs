@@ -15,7 +15,7 @@ namespace TestTool
 	/// classes that run later.
 	/// </summary>
 	[Xunit.Collection("RPC collection")]
-	public class RpcTestReadFile
+	public class RpcTestReadFile : IDisposable
 	{
 		RpcFixture testRun;
 		private readonly ITestOutputHelper _output;
@@ -32,8 +32,7 @@ namespace TestTool
 		}
 		
 		/// <summary>
-		/// Marked as a Fact, so this runs as its own test that only sleeps 1 s; it is not called by
-		/// xUnit as a cleanup step.
+		/// Pauses 1 s after each test; marked as a Fact, it also runs as a test of its own.
 		/// </summary>
 		[Fact]
 		public void Dispose()
@@ -106,6 +105,7 @@ namespace TestTool
 			// Wait for response and return
 			Task.WaitAll(continueReadingTaskDir);
 			var readDirectoryResponse = continueReadingTaskDir.Result;
+			Xunit.Assert.NotNull(readDirectoryResponse.data);
 
 
 			// Calculate object size (based on variable)

@@ -16,7 +16,7 @@ namespace TestTool
     /// the other tests in that collection.
     /// </summary>
     [Collection("RPC BLE collection")]
-    public class RpcTestReadFileBLE
+    public class RpcTestReadFileBLE : IDisposable
     {
         private RpcBLEFixture testRun;
         private readonly ITestOutputHelper _output;

@@ -13,7 +13,7 @@ using RPC;
 namespace TestTool
 {
     [Collection("RPC collection")]
-    public class RpcTestReadLogData
+    public class RpcTestReadLogData : IDisposable
     {
         private RpcFixture testRun;
         private readonly ITestOutputHelper _output;
@@ -103,7 +103,7 @@ namespace TestTool
                         else
                         {
                             _output.WriteLine("Too many retries");
-                            Assert.InRange(log_data_res.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs());
+                            Assert.InRange(log_data_res.msec_elapsed, 1, testRun.RPCManager.GetWaitResponseTimeoutMs() - 1);
                         }
                     }
                 } while (counter <= 3 && (log_data_res.msec_elapsed >= testRun.RPCManager.GetWaitResponseTimeoutMs() || log_data_res.msec_elapsed == 0));

@@ -12,7 +12,7 @@ namespace TestTool
     /// Uses the same shared fixture as the log tests, so it never runs in parallel with them.
     /// </summary>
     [Collection("RPC collection")]
-    public class RpcTestWriteFile
+    public class RpcTestWriteFile : IDisposable
     {
         private RpcFixture testRun;
         private readonly ITestOutputHelper _output;
