@@ -41,10 +41,10 @@ namespace TestTool
                 if (runSim) {
                     // Kills any simulator already running under the same name so the new process
                     // is the only one answering on the bus.
-                    Process[] runningInstnačes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(SimulatorPath));
+                    Process[] runningInstances = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(SimulatorPath));
 
-                    if (runningInstnačes.Length > 0) {
-                        foreach(var p in runningInstnačes) {
+                    if (runningInstances.Length > 0) {
+                        foreach(var p in runningInstances) {
                             p.Kill();
                             p.Dispose();
                         }

@@ -335,11 +335,11 @@ namespace TestTool
 			do
 			{
 				// write parameter
-				var readValuesTask = testRun.RPCManager.WriteParameterValuesAsync(testRun.DeviceID, (byte)random.Next(1, 255), testRun.session, reqList, testRun.cancellationToken);
+				var writeValuesTask = testRun.RPCManager.WriteParameterValuesAsync(testRun.DeviceID, (byte)random.Next(1, 255), testRun.session, reqList, testRun.cancellationToken);
 
 				// Wait for response and return
-				Task.WaitAll(readValuesTask);
-				respList = readValuesTask.Result;
+				Task.WaitAll(writeValuesTask);
+				respList = writeValuesTask.Result;
 
 				if (respList.Count == 0)
 				{

@@ -67,7 +67,7 @@ namespace TestTool
             // the buffer.
             File.WriteAllBytes(fileName, res.data);
             FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            long oldFileLenghth = fs.Length;
+            long fileLength = fs.Length;
             byte[] checksumArray = testRun.GetChecksumArrayBuffered(fs);
             byte[] hashTest = new byte[32];
             Array.Clear(hashTest, 0, hashTest.Length);
@@ -84,7 +84,7 @@ namespace TestTool
             Assert.Equal((uint)res.data.Length, res.fileSize);
             // The length of the file on disk must equal the reported size as well as the buffer
             // length.
-            Assert.Equal((uint)oldFileLenghth, res.fileSize);
+            Assert.Equal((uint)fileLength, res.fileSize);
 
 
             _output.WriteLine(fileName + " read in " + (((double)res.msec_elapsed) / 1000.0).ToString("0.##") + " sec at " + read_speed_kbs.ToString("0.##") + " kbyte/sec"
