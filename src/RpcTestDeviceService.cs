@@ -175,7 +175,7 @@ namespace TestTool
         /// </summary>
         [Trait("Category", "Enabled")]
         [Theory]
-        [InlineData((uint)0x0010000A, (int)-1,(int)1)]
+        [InlineData((uint)0x0010000A, -1, 1)]
         public void ReadStatusInfoSettingTag(uint settingParamId, int minValue, int maxValue)
         {
             uint SettingTagBeforeWrite = 0;
@@ -535,7 +535,7 @@ namespace TestTool
             #region ASSERT
             Assert.NotNull(TimeSyncRes);
             Assert.Equal((int)TimeSyncRes.generalErrorId, -1);
-            Assert.Equal((int)0, (int)TimeSyncRes.state);
+            Assert.Equal(0, (int)TimeSyncRes.state);
             Assert.InRange(TimeSyncRes.msec_elapsed, 1, 300);
             _output.WriteLine("'RTC SYNC COMMAND:  STATE: " + TimeSyncRes.state +
                                              " retrieved RPC in : " + TimeSyncRes.msec_elapsed + " sec");
@@ -603,7 +603,7 @@ namespace TestTool
 
             Assert.NotNull(WinkResponse);
             Assert.Equal((int)WinkResponse.generalErrorId, -1);
-            Assert.Equal((int)0, (int)WinkResponse.state);
+            Assert.Equal(0, (int)WinkResponse.state);
             Assert.InRange(WinkResponse.msec_elapsed, 1, 300);
             _output.WriteLine("'WINK COMMAND:  STATE: " + WinkResponse.state +
                                              " retrieved RPC in : " + WinkResponse.msec_elapsed + " msec");

@@ -180,7 +180,7 @@ namespace TestTool
 			}
 			// The time allowed grows with the batch size, for example 500 + 10 * 30 = 800 ms for
 			// 30 reads, and only the first item's time is checked.
-			Xunit.Assert.InRange(respList[0].msec_elapsed, 1, (500 + (int)(10 * noReads)));
+			Xunit.Assert.InRange(respList[0].msec_elapsed, 1, 500 + 10 * noReads);
 			_output.WriteLine("RpcTestParam485.ReadParam retrieved RPC in : " + respList[0].msec_elapsed + " msec");
 		}
 

@@ -103,7 +103,7 @@ namespace TestTool
 			_output.WriteLine("ID: " + readValuesResp.id + " alarmId " + readValuesResp.alarmId + " group " + readValuesResp.group + " PRIORITY: " + readValuesResp.priority + " TYPE: " + readValuesResp.type + " START: " + readValuesResp.timeStamp + " Properties nr : " + readValuesResp.nr_properties);
 
 			//Test cases assert
-			Xunit.Assert.InRange(readValuesResp.id, (UInt32)0, (UInt32)EventId);
+			Xunit.Assert.InRange(readValuesResp.id, (UInt32)0, EventId);
 			Xunit.Assert.InRange(readValuesResp.msec_elapsed, 0, 500);
 
 			//Instanciate and declare other variables			

@@ -61,7 +61,7 @@ namespace TestTool
             {
                 // The log item list is fetched first, and data is then requested for each item it
                 // returns.
-                var taskLog = testRun.RPCManager.ReadLogItemsAsync(testRun.DeviceID, (byte)random.Next(1, 255), testRun.session, (byte)maxRecords, testRun.cancellationToken);
+                var taskLog = testRun.RPCManager.ReadLogItemsAsync(testRun.DeviceID, (byte)random.Next(1, 255), testRun.session, maxRecords, testRun.cancellationToken);
                 Task.WaitAll(taskLog);
                 log_res = taskLog.Result;
                 if (log_res.Count == 0)
@@ -122,9 +122,9 @@ namespace TestTool
                 _output.WriteLine("'LOG DATA - ID: " + logPoint.logId + " PARAMETERID: " + logPoint.parameterId+ "DT: "+ dataTypeName
                     + " POINTS: " + log_data_res.points.Count + " retrieved RPC in : " + log_data_res.msec_elapsed + " msec");
                 
-                DateTime dateTime = new System.DateTime(1970, 01, 01, 0, 0, 0).AddSeconds((double)dateMin);
+                DateTime dateTime = new System.DateTime(1970, 01, 01, 0, 0, 0).AddSeconds(dateMin);
                 _output.WriteLine("'LOG DATA - RANGE START: " + dateMin.ToString() + " (" + dateTime.ToString() + ")");
-                dateTime = new System.DateTime(1970, 01, 01, 0, 0, 0).AddSeconds((double)dateMax);
+                dateTime = new System.DateTime(1970, 01, 01, 0, 0, 0).AddSeconds(dateMax);
                 _output.WriteLine("'LOG DATA - RANGE END  : " + dateMax.ToString() + " (" + dateTime.ToString() + ")");
                 for (int y = 0; y < log_data_res.points.Count; y++)
                 {

@@ -82,7 +82,7 @@ namespace TestTool
             // result fails the test.
             do
             {
-                var task = testRun.RPCManager.ReadLogItemsAsync(testRun.DeviceID, (byte)random.Next(1, 255), testRun.session, (byte)maxRecords, testRun.cancellationToken);
+                var task = testRun.RPCManager.ReadLogItemsAsync(testRun.DeviceID, (byte)random.Next(1, 255), testRun.session, maxRecords, testRun.cancellationToken);
                 Task.WaitAll(task);
                 log_res = task.Result;
                 if (log_res.Count == 0)
