@@ -334,7 +334,6 @@ namespace TestTool
             // Modify the alarm setting 
             WriteParameterValueRequestItem writeReqItem = new WriteParameterValueRequestItem();
             List<WriteParameterValueRequestItem> writeRequestList = new List<WriteParameterValueRequestItem>();
-            Random valueRandom = new Random();
 
             writeReqItem.id = settingParamId;
             writeReqItem.dataType = DorreviaRpcStack.RPC.RPCDataTypeFactory.GetIdByDataTypeName("Mainswitch");
@@ -505,7 +504,6 @@ namespace TestTool
             // is sent as 11:00 standard time.
             if (System.DateTime.Now.IsDaylightSavingTime())
                 unixTime -= 3600;
-            Random unusedRandom = new Random();
             // The daylight-saving argument is 4 in summer and 0 otherwise. The test later expects
             // the device to store exactly this value.
             sbyte dssTime = (System.DateTime.Now.IsDaylightSavingTime()) ? (sbyte)4 : (sbyte)0;

@@ -105,7 +105,6 @@ namespace TestTool
             for (int x = 0; x < log_res.Count; x++)
             {
                 ReadLogItemsResponsePoint logPoint = log_res[x];
-                TestToolLogConfig tCfg = new TestToolLogConfig(logPoint.logId, logPoint.parameterId, logPoint.type, logPoint.rate);
                 _output.WriteLine("ID: " + logPoint.logId + " PARAMETERID: " + logPoint.parameterId + " RATE: " + logPoint.rate + " TYPE: " + logPoint.type +
                     " retrieved RPC in : " + logPoint.msec_elapsed + " msec");
 
