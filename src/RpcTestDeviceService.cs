@@ -242,7 +242,7 @@ namespace TestTool
             // as a string.
             writeReqItem.dataType = DorreviaRpcStack.RPC.RPCDataTypeFactory.GetIdByDataTypeName("Mainswitch");
             // The loop repeats until the value differs from the one read back. With the range -1
-            // to 1, only "-1" or "0" can come out, so it never ends if the read returns neither.
+            // to 1, only "-1" or "0" can come out, and the first of them that differs is written.
             do {
                 writeReqItem.value = valueRandom.Next(minValue, maxValue).ToString(); // different than the read value
             }
